@@ -119,7 +119,7 @@ namespace gmd
 
                 //offset table
                 uint[] offsetTable = new uint[textTotal];
-                for (uint i = 0; i < textTotal; i++)
+                for (uint i = 0, r = 0; r < numLabels; i++, r++)
                 {
                     uint n = br.ReadUInt32();
                     if (n != i)
@@ -131,7 +131,8 @@ namespace gmd
                     }
                     // Index n is read before its offset; entries skipped between i and n stay 0,
                     // and the loop counter jumps to n so those slots are not read again. Each
-                    // record is index then offset, eight bytes.
+                    // record is index then offset, eight bytes; there are numLabels records, and
+                    // indexes after the last one stay 0.
                     offsetTable[n] = br.ReadUInt32();
                 }
 
@@ -159,9 +160,9 @@ namespace gmd
                 using (StreamWriter sw = new StreamWriter(File.Create(filename.Replace(".gmd", ".txt")), enc))
                 {
                     sw.WriteLine("{"+labelName+"}");
-                    // Only the first offset is kept; on insert the table is rebuilt by adding each
-                    // label length plus one from this starting value.
-                    sw.WriteLine("{"+Convert.ToString(offsetTable[0])+"}");
+                    // Only the first labeled message's offset is kept; on insert the table is
+                    // rebuilt by adding each label length plus one from this starting value.
+                    sw.WriteLine("{"+Convert.ToString(Array.Find(offsetTable, o => o != 0))+"}");
                     sw.WriteLine("{"+Convert.ToString(unk)+"}");
                     sw.WriteLine();
 

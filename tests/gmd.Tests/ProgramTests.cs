@@ -123,6 +123,22 @@ namespace gmd.Tests
         }
 
         [Fact]
+        public void UnlabeledFirstAndLastMessagesRoundTrip()
+        {
+            byte[] gmd = Gmd(1, 0x1000, (null, "first"), ("A", "a"), ("B", "b"), (null, "last"));
+            File.WriteAllBytes(PathOf("edge.gmd"), gmd);
+
+            Run("-e", "edge.gmd");
+            Assert.Equal(
+                "{msg}\n{4096}\n{7}\n\n[0:NO_LABEL]\nfirst{end}\n\n[1:A]\na{end}\n\n" +
+                "[2:B]\nb{end}\n\n[3:NO_LABEL]\nlast{end}\n\n",
+                File.ReadAllText(PathOf("edge.txt")));
+
+            Run("-i", "-header=eng", "edge.txt");
+            Assert.Equal(gmd, File.ReadAllBytes(PathOf("edge.newgmd")));
+        }
+
+        [Fact]
         public void ErrorsAreReported()
         {
             Assert.Contains("Not enough arguments.", Run("-e"));

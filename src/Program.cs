@@ -89,7 +89,7 @@ namespace gmd
             Encoding enc = Encoding.GetEncoding(65001);
             enc.GetDecoder();
 
-            using (BinaryReader br = new BinaryReader(File.Open(filename, FileMode.Open)))
+            using (BinaryReader br = new BinaryReader(File.OpenRead(filename)))
             {
                 string sig = new string(br.ReadChars(4));
 
@@ -157,7 +157,7 @@ namespace gmd
                 // same position restores the bytes. It works in place, so textRaw is overwritten
                 // too.
                 byte[] text = xor_cipher(textRaw);
-                using (StreamWriter sw = new StreamWriter(File.Create(filename.Replace(".gmd", ".txt")), enc))
+                using (StreamWriter sw = new StreamWriter(File.Create(Path.ChangeExtension(filename, ".txt")), enc))
                 {
                     sw.WriteLine("{"+labelName+"}");
                     // Only the first labeled message's offset is kept; on insert the table is
@@ -307,7 +307,7 @@ namespace gmd
                     sumTotalLen += Convert.ToUInt32(plaintextArray[i].Length + 1);
                 }
 
-                using (BinaryWriter bw = new BinaryWriter(File.Open(filename.Replace(".txt", ".newgmd"), FileMode.Create)))
+                using (BinaryWriter bw = new BinaryWriter(File.Open(Path.ChangeExtension(filename, ".newgmd"), FileMode.Create)))
                 {
                     // Written as a little-endian Int32, 0x444D47 becomes the bytes 'G','M','D',0,
                     // the signature Extract checks.

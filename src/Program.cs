@@ -86,8 +86,7 @@ namespace gmd
 
         private static void Extract(string filename)
         {
-            Encoding enc = Encoding.GetEncoding(65001);
-            enc.GetDecoder();
+            Encoding enc = Encoding.UTF8;
 
             using (BinaryReader br = new BinaryReader(File.OpenRead(filename)))
             {
@@ -197,7 +196,7 @@ namespace gmd
 
         private static void Insert(string filename, uint h)
         {
-            Encoding enc = Encoding.GetEncoding(65001);
+            Encoding enc = Encoding.UTF8;
             string inamebuf = "";
             uint initOffset = 0;
             uint unk = 0;

@@ -161,8 +161,8 @@ namespace gmd
                     sw.WriteLine("{"+labelName+"}");
                     // Only the first labeled message's offset is kept; on insert the table is
                     // rebuilt by adding each label length plus one from this starting value.
-                    sw.WriteLine("{"+Convert.ToString(Array.Find(offsetTable, o => o != 0))+"}");
-                    sw.WriteLine("{"+Convert.ToString(unk)+"}");
+                    sw.WriteLine("{"+Array.Find(offsetTable, o => o != 0)+"}");
+                    sw.WriteLine("{"+unk+"}");
                     sw.WriteLine();
 
                     int cursor = 0;
@@ -172,7 +172,7 @@ namespace gmd
                         int count = 0;
 
                         int s = cursor;
-                        sw.WriteLine("["+Convert.ToString(i)+":"+labelTable[i]+"]");
+                        sw.WriteLine("["+i+":"+labelTable[i]+"]");
 
                         // Each message ends at a 0x00 byte; the decrypted text holds exactly
                         // textTotal such terminators, one per index, including unlabeled ones.
@@ -201,11 +201,7 @@ namespace gmd
             uint initOffset = 0;
             uint unk = 0;
 
-            const byte rt = 0x0D;
-            const byte lf = 0x0A;
-            byte[] rtlf = new byte[2];
-            rtlf[0] = rt;
-            rtlf[1] = lf;
+            byte[] rtlf = { 0x0D, 0x0A };
 
             uint numItems = 0;
             uint lastIndex = 0;
@@ -280,7 +276,7 @@ namespace gmd
                         buf = buf.Substring(0, buf.Length - 5); //remove {end} tag
                         byte[] bytesbuf = enc.GetBytes(buf);
                         stream.Write(bytesbuf, 0, bytesbuf.Length);
-                        stream.WriteByte(Convert.ToByte(0x00));
+                        stream.WriteByte(0x00);
                         sr.ReadLine(); //blank line
                     }
                     else
@@ -346,8 +342,7 @@ namespace gmd
 
                     for (int i = 0; i < numItems; i++)
                     {
-                        string plain = plaintextArray[i];
-                        bw.Write(enc.GetBytes(plain));
+                        bw.Write(enc.GetBytes(plaintextArray[i]));
                         bw.Write(Convert.ToByte(0));
                     }
 

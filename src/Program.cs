@@ -113,7 +113,7 @@ namespace gmd
 
                 //label header
                 int lenName = br.ReadInt32();
-                string labelName = new string(br.ReadChars(lenName));
+                string internalName = new string(br.ReadChars(lenName));
                 br.ReadByte();
 
                 //offset table
@@ -158,7 +158,7 @@ namespace gmd
                 byte[] text = xor_cipher(textRaw);
                 using (StreamWriter sw = new StreamWriter(File.Create(Path.ChangeExtension(filename, ".txt")), enc))
                 {
-                    sw.WriteLine("{"+labelName+"}");
+                    sw.WriteLine("{"+internalName+"}");
                     // Only the first labeled message's offset is kept; on insert the table is
                     // rebuilt by adding each label length plus one from this starting value.
                     sw.WriteLine("{"+Array.Find(offsetTable, o => o != 0)+"}");
@@ -201,14 +201,14 @@ namespace gmd
             uint initOffset = 0;
             uint unk = 0;
 
-            byte[] rtlf = { 0x0D, 0x0A };
+            byte[] crlf = { 0x0D, 0x0A };
 
             uint numItems = 0;
             uint lastIndex = 0;
 
             using (StreamReader sr = new StreamReader(File.OpenRead(filename), enc))
             {
-                List<string> plaintext = new List<string>();
+                List<string> labelNames = new List<string>();
                 List<uint> realLabels = new List<uint>();
                 MemoryStream stream = new MemoryStream();
 
@@ -255,7 +255,7 @@ namespace gmd
                         if (s != "NO_LABEL")
                         {
                             realLabels.Add(i);
-                            plaintext.Add(s);
+                            labelNames.Add(s);
                             numItems++;
                         }
                         // The last index seen sets the total written into the header as lastIndex
@@ -268,7 +268,7 @@ namespace gmd
                             stream.Write(bytes, 0, bytes.Length);
                             // Lines inside a message are rejoined with CR LF regardless of the
                             // line endings in the text file.
-                            stream.Write(rtlf, 0, 2);
+                            stream.Write(crlf, 0, 2);
                             buf = sr.ReadLine();
                         }
                         // The {end} tag is taken to be the last five characters of its line; any
@@ -290,16 +290,16 @@ namespace gmd
                 byte[] text = stream.ToArray();
                 byte[] cipher = xor_cipher(text);
                 uint textLength = Convert.ToUInt32(cipher.Length);
-                string[] plaintextArray = plaintext.ToArray();
+                string[] labelNameArray = labelNames.ToArray();
 
                 uint sumTotalLen = 0;
 
-                for (uint i = 0; i < plaintextArray.Length; i++)
+                for (uint i = 0; i < labelNameArray.Length; i++)
                 {
                     // Length counts UTF-16 characters, not encoded bytes, plus one for the
                     // terminator; for example labels "ab" and "cde" give 3 + 4 = 7. This only
                     // matches the byte count written later when labels are single-byte in UTF-8.
-                    sumTotalLen += Convert.ToUInt32(plaintextArray[i].Length + 1);
+                    sumTotalLen += Convert.ToUInt32(labelNameArray[i].Length + 1);
                 }
 
                 using (BinaryWriter bw = new BinaryWriter(File.Open(Path.ChangeExtension(filename, ".newgmd"), FileMode.Create)))
@@ -329,20 +329,20 @@ namespace gmd
                     bw.Write(inamebuf.ToCharArray());
                     bw.Write(Convert.ToByte(0));
 
-                    uint proj = initOffset;
+                    uint labelOffset = initOffset;
                     
                     // Offsets advance by each label's length plus its terminator, in the same
                     // order the labels are written below.
                     for (int i = 0; i < numItems; i++)
                     {
                         bw.Write(realLabels[i]);
-                        bw.Write(proj);
-                        proj += Convert.ToUInt32(plaintextArray[i].Length + 1);
+                        bw.Write(labelOffset);
+                        labelOffset += Convert.ToUInt32(labelNameArray[i].Length + 1);
                     }
 
                     for (int i = 0; i < numItems; i++)
                     {
-                        bw.Write(enc.GetBytes(plaintextArray[i]));
+                        bw.Write(enc.GetBytes(labelNameArray[i]));
                         bw.Write(Convert.ToByte(0));
                     }
 

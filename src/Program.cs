@@ -268,7 +268,7 @@ namespace gmd
                             stream.Write(bytes, 0, bytes.Length);
                             // Lines inside a message are rejoined with CR LF regardless of the
                             // line endings in the text file.
-                            stream.Write(crlf, 0, 2);
+                            stream.Write(crlf, 0, crlf.Length);
                             buf = sr.ReadLine();
                         }
                         // The {end} tag is taken to be the last five characters of its line; any
